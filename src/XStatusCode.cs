@@ -1,0 +1,12 @@
+namespace Fta.Errors
+{
+    public enum XStatusCode
+    {
+        FtaOcuppied,
+        NoLicense,
+        NoSequencerConfigured,
+        SoapJobSubmission,
+        SoapNotImplemented,
+        SqlFtaFileSinkJobId
+    }
+}
