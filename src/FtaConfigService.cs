@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using System.ServiceModel;
 using Advise.Jobs;
 using Torbetor;
@@ -33,6 +34,7 @@ namespace Fta.ServiceProtocol
             _notifications = notifications;
 		}
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void Configure(ConfigureRequest request)
         {
             if (_orchestrator != request.AdviseHostName && _orchestrator != "")
@@ -59,6 +61,7 @@ namespace Fta.ServiceProtocol
 		    return _running;
 		}
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
 		public void Release(string adviseHostName)
         {
             if (_orchestrator != adviseHostName && _orchestrator != "")
@@ -86,7 +89,8 @@ namespace Fta.ServiceProtocol
 
             StatusType status = new StatusType()
             {
-                internalCode = e.InternalCode.ToString(),
+                internalCode = ((int)e.InternalCode).ToString(),
+                Brief = e.Brief,
                 Long = e.Long,
                 Tips = e.Tips + " " + e.ExtraInfo,
                 mediaRelated = false,

@@ -99,7 +99,7 @@ namespace Fta.ServiceProtocol
             }
             catch (Exception e)
             {
-                TorbetorStatusToFault(new TorbetorStatus(XStatusCode.SqlFtaFileSinkJobId, e.Message));
+                TorbetorStatusToFault(new TorbetorStatus(XStatusCode.SoapJobSubmission, e.Message));
             }
         }
 

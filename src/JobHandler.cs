@@ -4,9 +4,11 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Fta.Errors;
 using Fta.Jobs;
 using ProjectBase.Logging;
 using ProjectBase.Tools.Logging.Wrapper;
+using Torbetor;
 
 namespace Fta.Core
 {
@@ -30,7 +32,7 @@ namespace Fta.Core
         {
             var cancel = new CancellationTokenSource();
             if (!_jobs.TryAdd(job.Id, cancel))
-                throw new ArgumentException("Job " + job.Id + " already exists");
+                throw new TorbetorStatusException(XStatusCode.SqlFtaFileSinkJobId, "Job " + job.Id + " already exists");
             Task.Run(() => Run(job, cancel.Token));
         }
 

@@ -25,7 +25,7 @@ namespace Fta.ServiceProtocol
                 throw new ArgumentException("Using multiple masters isn't valid");
 
             return locator.Manifest
-                .OrderByDescending(entry => entry.type == Enum.GetName(typeof(EManifestType), EManifestType.MasterFile))
+                .OrderByDescending(entry => string.Compare(entry.type, Enum.GetName(typeof(EManifestType), EManifestType.MasterFile), StringComparison.InvariantCultureIgnoreCase) == 0)
                 .Select(entry => ReadLocator(locator.Volume.Access, entry, locator.Parameters))
                 .ToArray();
         }
@@ -68,7 +68,7 @@ namespace Fta.ServiceProtocol
             if (manifestEntryType == Enum.GetName(typeof(EManifestType), EManifestType.Directory))
                 return (true);
             else if (manifestEntryType == Enum.GetName(typeof(EManifestType), EManifestType.File)
-                        || manifestEntryType == Enum.GetName(typeof(EManifestType), EManifestType.MasterFile))
+                        || string.Compare(manifestEntryType, Enum.GetName(typeof(EManifestType), EManifestType.MasterFile), StringComparison.InvariantCultureIgnoreCase) == 0)
                 return (false);
             else
                 return (null);

@@ -11,9 +11,9 @@ namespace Torbetor
             { XStatusCode.FtaOcuppied, new[] { "Occupied", "Another orchestrator holds the agent.", "Release it there first." } },
             { XStatusCode.NoLicense, new[] { "No license", "This transfer needs a license.", "Install a license." } },
             { XStatusCode.NoSequencerConfigured, new[] { "Not configured", "No orchestrator holds the agent.", "Call Configure first." } },
-            { XStatusCode.SoapJobSubmission, new[] { "Job refused", "The job request failed.", "Check the job id." } },
+            { XStatusCode.SoapJobSubmission, new[] { "Job refused", "The job request failed.", "Check the request." } },
             { XStatusCode.SoapNotImplemented, new[] { "Not implemented", "A value is not supported.", "Use a supported value." } },
-            { XStatusCode.SqlFtaFileSinkJobId, new[] { "Invalid job", "The job could not be created.", "Check the job." } }
+            { XStatusCode.SqlFtaFileSinkJobId, new[] { "Invalid job", "The job could not be created.", "Use another job id." } }
         };
 
         public TorbetorStatus(XStatusCode code)

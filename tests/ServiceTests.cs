@@ -193,9 +193,9 @@ namespace Fta.Tests
             job.Destinations[0].Location = Location("aspera", "Directory", "/in");
             Assert.Equal(XStatusCode.NoLicense, Code(() => _jobs.TransferFile(job, 2, 1)));
             job = Transfer(Location("file", "MasterFile", "a", "MasterFile", "b"));
-            Assert.Equal(XStatusCode.SqlFtaFileSinkJobId, Code(() => _jobs.TransferFile(job, 2, 1)));
+            Assert.Equal(XStatusCode.SoapJobSubmission, Code(() => _jobs.TransferFile(job, 2, 1)));
             job = Transfer(Location("ftp", "File", "a"));
-            Assert.Equal(XStatusCode.SqlFtaFileSinkJobId, Code(() => _jobs.TransferFile(job, 2, 1)));
+            Assert.Equal(XStatusCode.SoapJobSubmission, Code(() => _jobs.TransferFile(job, 2, 1)));
         }
 
         [Fact]
