@@ -147,10 +147,9 @@ namespace Fta.ServiceProtocol
             var sources = new List<Source>();
             foreach (var source in jobRequest.Sources)
             {
-                var locators = JobParsingHelper.ReadLocatorsOrdered(source.Location);
                 Source internalSource = new Source
                 {
-                    Locators = locators,
+                    Locators = JobParsingHelper.ReadLocatorsOrdered(source.Location),
                     WithCompagnion = false,
                     WithDependencies = false
                 };
