@@ -18,15 +18,15 @@ namespace Fta.ServiceProtocol
             MasterFile = 2
         };
 
-        public static ILocator[] ReadLocatorsOrdered(Location locator)
+        public static ILocator[] ReadLocatorsOrdered(Location location)
         {
             // Check number of master files
-            if (locator.Manifest.Count(manifest => string.Compare(manifest.type, Enum.GetName(typeof(EManifestType),EManifestType.MasterFile), StringComparison.InvariantCultureIgnoreCase) == 0) > 1)
+            if (location.Manifest.Count(manifest => string.Compare(manifest.type, Enum.GetName(typeof(EManifestType),EManifestType.MasterFile), StringComparison.InvariantCultureIgnoreCase) == 0) > 1)
                 throw new ArgumentException("Using multiple masters isn't valid");
 
-            return locator.Manifest
+            return location.Manifest
                 .OrderByDescending(entry => string.Compare(entry.type, Enum.GetName(typeof(EManifestType), EManifestType.MasterFile), StringComparison.InvariantCultureIgnoreCase) == 0)
-                .Select(entry => ReadLocator(locator.Volume.Access, entry, locator.Parameters))
+                .Select(entry => ReadLocator(location.Volume.Access, entry, location.Parameters))
                 .ToArray();
         }
 
